@@ -10,8 +10,8 @@ namespace ArkCommunicator
 {
     public static partial class ApiCommunicator
     {
-        private const string Root = "https://developer-lostark.game.onstove.com/";
-        private const string Cdn = "https://cdn-lostark.game.onstove.com/";
+        public static string Root { get; set; } = "https://developer-lostark.game.onstove.com/";
+        public static string Cdn { get; set; } = "https://cdn-lostark.game.onstove.com/";
         public static string JWT { get; set; }
 
         /// <summary>
