@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using ArkCommunicator.Auction;
+using static ArkCommunicator.Auction;
 using TelroVel.Configures;
 
 namespace TelroVel.Components

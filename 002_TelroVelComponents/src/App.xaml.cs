@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TelroVel
+{
+    public partial class App : Application
+    {
+    }
+}
