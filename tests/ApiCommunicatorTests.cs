@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using ApiStandIn;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ArkCommunicator.Tests;

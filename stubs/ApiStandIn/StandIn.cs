@@ -4,7 +4,6 @@
 // Start: dotnet run --project stubs/ApiStandIn -- PORT DATA-FOLDER
 using System.Net;
 using System.Text;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ApiStandIn;
