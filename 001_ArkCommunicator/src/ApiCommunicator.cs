@@ -101,9 +101,9 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                // The file's creation time is passed to the model as the time the data was
-                // fetched.
-                var _creation_time = File.GetCreationTime(_filename);
+                // The file's last write time is passed to the model as the time the data was
+                // fetched; its creation time can outlive a delete and re-create under one name.
+                var _creation_time = File.GetLastWriteTime(_filename);
                 // A body that is not a JSON object leaves Profile unchanged.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Profile = new Character.Profiles(_creation_time, jobj);
             }
@@ -135,7 +135,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 // Equipment responses are JSON arrays, not objects.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Equipment = new Character.Equipments(_creation_time, jobj);
             }
@@ -167,7 +167,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Skill = new Character.Skills(_creation_time, jobj);
             }
         }
@@ -198,7 +198,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 // Gem data is merged into Skill, so CharacterComcbatSkills must run first; if
                 // Skill is null, the gems are read but dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj && 캐릭터.Skill != null) 캐릭터.Skill.AppendGemEffects(jobj["Effects"].Value<JArray>());
@@ -234,7 +234,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Card = new Character.Cards(_creation_time, jobj);
             }
         }
@@ -265,7 +265,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 // Avatars are merged into Equipment, so CharacterEquipment must run first; if
                 // Equipment is null, the avatars are dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj && 캐릭터.Equipment != null) 캐릭터.Equipment.AppendAvatars(jobj);
@@ -380,7 +380,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetCreationTime(_filename);
+                var _creation_time = File.GetLastWriteTime(_filename);
                 // A body that is not a JSON object leaves Option unchanged.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 경매장.Option = new Auction.AuctionOption(_creation_time, jobj);
             }
@@ -426,23 +426,27 @@ namespace ArkCommunicator
                             try
                             {
                                 // A listing that fails to parse, or whose icon download fails,
-                                // ends the loop. Listings added before it are still returned.
+                                // is skipped; the listings after it are still read.
                                 foreach (var item in jobj["Items"].Values<JObject>())
                                 {
-                                    dynamic item_data = new Character.FlexibleObject();
-                                    item_data.Name = item["Name"];
-                                    // Icons are downloaded synchronously, one per listing, on
-                                    // first sight; a search can therefore take much longer than
-                                    // the request itself.
-                                    item_data.Icon = ApiCommunicator.DownloadIcon(item["Icon"].ToString());
-                                    item_data.Grade = item["Grade"].Value<string>();
-                                    // Quality is read as an integer and stored as a double.
-                                    item_data.GradeQuality = (double)item["GradeQuality"].Value<long>();
-                                    item_data.BuyPrice = item["AuctionInfo"]["BuyPrice"];
-                                    // Options holds the listing's option objects as JSON, not as
-                                    // converted values.
-                                    item_data.Options = item["Options"].Values<JObject>();
-                                    arr.Add(item_data);
+                                    try
+                                    {
+                                        dynamic item_data = new Character.FlexibleObject();
+                                        item_data.Name = item["Name"];
+                                        // Icons are downloaded synchronously, one per listing, on
+                                        // first sight; a search can therefore take much longer than
+                                        // the request itself.
+                                        item_data.Icon = ApiCommunicator.DownloadIcon(item["Icon"].ToString());
+                                        item_data.Grade = item["Grade"].Value<string>();
+                                        // Quality is read as an integer and stored as a double.
+                                        item_data.GradeQuality = (double)item["GradeQuality"].Value<long>();
+                                        item_data.BuyPrice = item["AuctionInfo"]["BuyPrice"];
+                                        // Options holds the listing's option objects as JSON, not as
+                                        // converted values.
+                                        item_data.Options = item["Options"].Values<JObject>();
+                                        arr.Add(item_data);
+                                    }
+                                    catch { }
                                 }
                             }
                             catch

@@ -50,9 +50,9 @@ namespace TelroVel.Components
                 // are.
                 while (filter.SearchOption.EtcOptions.Count < 4)
                     filter.SearchOption.EtcOptions.Add(new SearchDetailOption());
-                OptionGrid.DataContext = SearchOptionList.SelectedItem;
-                OptionGrid.Visibility = OptionGrid.DataContext != null ? Visibility.Visible : Visibility.Collapsed;
             }
+            OptionGrid.DataContext = SearchOptionList.SelectedItem;
+            OptionGrid.Visibility = OptionGrid.DataContext != null ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }
