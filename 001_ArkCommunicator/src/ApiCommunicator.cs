@@ -431,7 +431,7 @@ namespace ArkCommunicator
                                 {
                                     try
                                     {
-                                        dynamic item_data = new Character.FlexibleObject();
+                                        dynamic item_data = new System.Dynamic.ExpandoObject();
                                         item_data.Name = item["Name"];
                                         // Icons are downloaded synchronously, one per listing, on
                                         // first sight; a search can therefore take much longer than

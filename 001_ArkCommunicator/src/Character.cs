@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Generic;
-using System.Dynamic;
 
 namespace ArkCommunicator
 {
@@ -72,20 +70,6 @@ namespace ArkCommunicator
                 this.갱신시간 = 갱신시간;
                 Data = obj;
             }
-        }
-
-        /// <summary>A dynamic object that keeps every member set on it and gives it back when read.</summary>
-        public class FlexibleObject : DynamicObject
-        {
-            private readonly Dictionary<string, object> members = new Dictionary<string, object>();
-
-            public override bool TrySetMember(SetMemberBinder binder, object value)
-            {
-                members[binder.Name] = value;
-                return true;
-            }
-
-            public override bool TryGetMember(GetMemberBinder binder, out object result) => members.TryGetValue(binder.Name, out result);
         }
     }
 }
