@@ -44,23 +44,23 @@ namespace ArkCommunicator
         {
             // The CDN prefix is stripped so the local layout mirrors the CDN path. For example,
             // Cdn + "a/b.png" is stored as AppDir\a\b.png.
-            string relativePath = Path.Combine(AppDir, path.Replace(Cdn, ""));
+            string localPath = Path.Combine(AppDir, path.Replace(Cdn, ""));
             // The trailing separator keeps a sibling folder from passing the prefix test. For
             // example, with AppDir "C:\Data\App", the path "C:\Data\AppOld\x.png" does not start
             // with "C:\Data\App\".
             string baseDir = Path.GetFullPath(AppDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            if (!Path.GetFullPath(relativePath).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFullPath(localPath).StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Icon path is outside the application directory: " + path);
             // An icon is fetched only when no local file exists, so once downloaded it is reused
             // on every later call.
-            if (!File.Exists(relativePath))
+            if (!File.Exists(localPath))
             {
                 // The folder is cut at the last '/', because the remainder taken from the URL uses
                 // forward slashes.
-                Directory.CreateDirectory(new string(relativePath.Take(relativePath.LastIndexOf('/')).ToArray()));
-                using (WebClient client = new WebClient()) client.DownloadFile(new Uri(path), relativePath);
+                Directory.CreateDirectory(new string(localPath.Take(localPath.LastIndexOf('/')).ToArray()));
+                using (WebClient client = new WebClient()) client.DownloadFile(new Uri(path), localPath);
             }
-            return relativePath;
+            return localPath;
         }
     }
 
@@ -103,9 +103,9 @@ namespace ArkCommunicator
             {
                 // The file's last write time is passed to the model as the time the data was
                 // fetched; its creation time can outlive a delete and re-create under one name.
-                var _creation_time = File.GetLastWriteTime(_filename);
+                var _write_time = File.GetLastWriteTime(_filename);
                 // A body that is not a JSON object leaves Profile unchanged.
-                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Profile = new Character.Profiles(_creation_time, jobj);
+                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Profile = new Character.Profiles(_write_time, jobj);
             }
         }
 
@@ -135,9 +135,9 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
+                var _write_time = File.GetLastWriteTime(_filename);
                 // Equipment responses are JSON arrays, not objects.
-                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Equipment = new Character.Equipments(_creation_time, jobj);
+                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Equipment = new Character.Equipments(_write_time, jobj);
             }
         }
 
@@ -167,8 +167,8 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
-                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Skill = new Character.Skills(_creation_time, jobj);
+                var _write_time = File.GetLastWriteTime(_filename);
+                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj) 캐릭터.Skill = new Character.Skills(_write_time, jobj);
             }
         }
 
@@ -198,7 +198,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
+                var _write_time = File.GetLastWriteTime(_filename);
                 // Gem data is merged into Skill, so CharacterComcbatSkills must run first; if
                 // Skill is null, the gems are read but dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj && 캐릭터.Skill != null) 캐릭터.Skill.AppendGemEffects(jobj["Effects"].Value<JArray>());
@@ -234,8 +234,8 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
-                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Card = new Character.Cards(_creation_time, jobj);
+                var _write_time = File.GetLastWriteTime(_filename);
+                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 캐릭터.Card = new Character.Cards(_write_time, jobj);
             }
         }
 
@@ -265,7 +265,7 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
+                var _write_time = File.GetLastWriteTime(_filename);
                 // Avatars are merged into Equipment, so CharacterEquipment must run first; if
                 // Equipment is null, the avatars are dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj && 캐릭터.Equipment != null) 캐릭터.Equipment.AppendAvatars(jobj);
@@ -380,9 +380,9 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _creation_time = File.GetLastWriteTime(_filename);
+                var _write_time = File.GetLastWriteTime(_filename);
                 // A body that is not a JSON object leaves Option unchanged.
-                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 경매장.Option = new Auction.AuctionOption(_creation_time, jobj);
+                if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj) 경매장.Option = new Auction.AuctionOption(_write_time, jobj);
             }
         }
     }
