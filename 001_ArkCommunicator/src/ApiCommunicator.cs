@@ -198,7 +198,6 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _write_time = File.GetLastWriteTime(_filename);
                 // Gem data is merged into Skill, so CharacterComcbatSkills must run first; if
                 // Skill is null, the gems are read but dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JObject jobj && 캐릭터.Skill != null) 캐릭터.Skill.AppendGemEffects(jobj["Effects"].Value<JArray>());
@@ -265,7 +264,6 @@ namespace ArkCommunicator
 
             if (File.Exists(_filename))
             {
-                var _write_time = File.GetLastWriteTime(_filename);
                 // Avatars are merged into Equipment, so CharacterEquipment must run first; if
                 // Equipment is null, the avatars are dropped.
                 if (JsonConvert.DeserializeObject(File.ReadAllText(_filename)) is JArray jobj && 캐릭터.Equipment != null) 캐릭터.Equipment.AppendAvatars(jobj);
